@@ -14,7 +14,16 @@ namespace DownImg
         {
             public static void AdjustPhoto(String path, String fileName, String toFileName, int maxWidth, int maxHeight)
             {
-                Image original = Image.FromFile(path + "/" + fileName);
+                Image original;
+                try
+                {
+                    original = Image.FromFile(path + "/" + fileName);
+                }
+                catch (Exception e)
+                {//不是图片，跳过
+                    Console.WriteLine(fileName + "：" + e.Message);
+                    return;
+                }
 
                 double percent = 480.0 / original.Width;
                 int neww = (int)(original.Width * percent);

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
+using System.Text;
 using System.Threading;
 using Xunit;
 
@@ -9,7 +10,7 @@ namespace DownImg.Tests
     public class DownTests
     {
         [Fact]
-        public void OnceSavesAPictureWithItsThumbnailThenSkipsItsDuplicate()
+        public void OnceSavesAPictureWithItsThumbnailThenSkipsItsDuplicateAndAPage()
         {
             string img = Path.Combine(Helpers.NewCurrentDirectory(), "img");
             using (Gallery gallery = new Gallery(Helpers.Picture(960, 540, Color.Green)))
@@ -25,6 +26,13 @@ namespace DownImg.Tests
                 string output = Helpers.Run("y\n" + gallery.Url + "\n", Program.Down);
                 Assert.Contains("重复：", output);
                 Assert.Equal(saved, Directory.GetFiles(img));
+            }
+
+            using (Gallery page = new Gallery(Encoding.UTF8.GetBytes("<html>busy</html>")))
+            {
+                string output = Helpers.Run("y\n" + page.Url + "\n", Program.Down);
+                Assert.Contains(".jpg：", output);
+                Assert.Single(Directory.GetFiles(Path.Combine(img, "th")));
             }
         }
 
@@ -44,7 +52,7 @@ namespace DownImg.Tests
         public void TenThreadsSaveEachPictureOnceAndReportTheRestAsDuplicates()
         {
             string th = Path.Combine(Helpers.NewCurrentDirectory(), "img", "th");
-            using (Gallery gallery = new Gallery(Helpers.Picture(800, 600, Color.Yellow), Helpers.Picture(600, 800, Color.Purple)))
+            using (Gallery gallery = new Gallery(Helpers.Picture(800, 600, Color.Yellow), Helpers.Picture(600, 800, Color.Purple), Encoding.UTF8.GetBytes("<html>busy</html>")))
             {
                 Process process = Helpers.StartProgram("1\nn\n" + gallery.Url + "\n");
                 bool duplicate = false;
@@ -55,6 +63,7 @@ namespace DownImg.Tests
                 {
                     Thread.Sleep(200);
                 }
+                Assert.False(process.HasExited);
                 process.Kill();
                 process.WaitForExit();
 

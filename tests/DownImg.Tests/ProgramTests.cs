@@ -20,16 +20,18 @@ namespace DownImg.Tests
         }
 
         [Fact]
-        public void ScaleAsksForAMissingFolderAgainThenWritesThumbnails()
+        public void ScaleAsksForAMissingFolderAgainThenWritesThumbnailsSkippingOtherFiles()
         {
             string dir = Path.Combine(Helpers.NewCurrentDirectory(), "pics");
             Directory.CreateDirectory(dir);
             File.WriteAllBytes(Path.Combine(dir, "wide.png"), Helpers.Picture(1000, 600, Color.Red));
             File.WriteAllBytes(Path.Combine(dir, "narrow.png"), Helpers.Picture(200, 100, Color.Blue));
+            File.WriteAllText(Path.Combine(dir, "notes.txt"), "not a picture");
 
             string output = Helpers.Run("missing\npics\n", Program.Suo);
 
             Assert.Contains("目录不存在！", output);
+            Assert.Contains("notes.txt：", output);
             using (Image wide = Image.FromFile(Path.Combine(dir, "th", "wide.png")))
             using (Image narrow = Image.FromFile(Path.Combine(dir, "th", "narrow.png")))
             {
