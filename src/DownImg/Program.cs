@@ -288,30 +288,30 @@ namespace DownImg
             }
 
             DirectoryInfo directoryInfo = new DirectoryInfo(path);
-            var pcy = directoryInfo.GetFiles();
-            foreach (var pp in pcy)
+            var files = directoryInfo.GetFiles();
+            foreach (var file in files)
             {
-                fs.Add(GetHash(pp.FullName));
+                fs.Add(GetHash(file.FullName));
             }
 
             Console.WriteLine(string.Format("成功加载:{0}个", fs.Count));
 
             if (k == "y" || k == "Y")
             {
-                string filename1 = string.Format("{0:N}.jpg", System.Guid.NewGuid());
-                string filePath1 = path + filename1;
+                string filename = string.Format("{0:N}.jpg", System.Guid.NewGuid());
+                string filePath = path + filename;
 
-                if (DownPic(url, filePath1))
+                if (DownPic(url, filePath))
                 {
-                    var hash = GetHash(filePath1);
+                    var hash = GetHash(filePath);
                     if (fs.Contains(hash))
                     {
-                        Console.WriteLine("重复：" + filePath1);
-                        File.Delete(filePath1);
+                        Console.WriteLine("重复：" + filePath);
+                        File.Delete(filePath);
                     }
                     else
                     {
-                        ImgHelper.AdjustPhoto(path, filename1, "/th/" + filename1, 500, 500);
+                        ImgHelper.AdjustPhoto(path, filename, "/th/" + filename, 500, 500);
                         fs.Add(hash);
                     }
                 }
@@ -322,7 +322,7 @@ namespace DownImg
 
                 for (int i = 0; i < 10; i++)
                 {
-                    Thread thread2 = new Thread(new ThreadStart(() =>
+                    Thread thread = new Thread(new ThreadStart(() =>
                     {
                         while (true)
                         {
@@ -348,7 +348,7 @@ namespace DownImg
                             }
                         }
                     }));
-                    thread2.Start();
+                    thread.Start();
                 }
             }
 
