@@ -36,7 +36,7 @@ namespace DownImg
                     return;
                 }
 
-                int towidth, toheight, x, y, ow, oh;
+                int x, y, ow, oh;
                 if (newh > 0)
                 {
                     if (neww > 0)
@@ -167,8 +167,8 @@ namespace DownImg
                 }
                 else
                 {
-                    float increaseRateW = (float)orgWidth / (float)spcWidth;
-                    float increaseRateH = (float)orgHeight / (float)spcHeight;
+                    float increaseRateW = (float)orgWidth / spcWidth;
+                    float increaseRateH = (float)orgHeight / spcHeight;
 
                     if (increaseRateW > increaseRateH)
                     {
